@@ -63,6 +63,8 @@ namespace TELLAVO.Base
 		public void Start()
 		{
 			OnChangeStateMessage(String.Format(Properties.Resources.TryingStartServer, ServerType));
+			// Set before the thread starts, so that an Abort called right after Start is not undone.
+			_isListen = true;
 			_waitThread = new Thread(new ThreadStart(WaitThread));
 			_waitThread.Start();
 		}
@@ -90,7 +92,6 @@ namespace TELLAVO.Base
 			try
 			{
 				State.Listener.Start();
-				_isListen = true;
 				OnChangeStateMessage(String.Format(Properties.Resources.WaitingForClientConnection, ServerType));
 				while (_isListen)
 				{
