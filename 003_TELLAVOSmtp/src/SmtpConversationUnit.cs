@@ -213,7 +213,7 @@ namespace TELLAVO.Smtp
                 }
                 else
                 {
-                    NewCommand = messageFromClient.Substring(0, Math.Min(4, messageFromClient.Length)).Trim();
+                    NewCommand = messageFromClient.Substring(0, Math.Min(4, messageFromClient.Length)).Trim().ToUpperInvariant();
                 }
 
                 // 来なかったコマンドに対応する
