@@ -76,10 +76,10 @@ namespace TELLAVO.Smtp
                         // テンポラリにメールクラスのインスタンス
                         tempMailMessage = new MailMesage();
                     }
-
-                    statusOfHandleCommand = SmtpHandleCommands.HandleCommand(
-                        smtpCommandData.NewCommand, smtpMessageFromClient, ServerSokectForClient, tempMailMessage);
                 }
+
+                statusOfHandleCommand = SmtpHandleCommands.HandleCommand(
+                    smtpCommandData.NewCommand, smtpMessageFromClient, ServerSokectForClient, tempMailMessage);
 
                 // 会話を終了する場合（QUITが送られてきた場合）
                 if (statusOfHandleCommand == false) break;
@@ -241,10 +241,11 @@ namespace TELLAVO.Smtp
                 {
                     switch (NewCommand)
                     {
-                        // Sequence : HELO, EHLO, NOOP or VRFY
+                        // Sequence : HELO, EHLO, NOOP, VRFY or _REQEST_ACCEPTED
                         case SmtpCommands.Mail:
                             if (LastCommand == SmtpCommands.HELO || LastCommand == SmtpCommands.EHLO ||
-                                LastCommand == SmtpCommands.Noop || LastCommand == SmtpCommands.Vrfy)
+                                LastCommand == SmtpCommands.Noop || LastCommand == SmtpCommands.Vrfy ||
+                                LastCommand == SmtpCommands.RequestAccepted)
                                 LastCommand = NewCommand;
                             break;
 
@@ -270,8 +271,8 @@ namespace TELLAVO.Smtp
 
                         // Sequence : End of DATA
                         case SmtpCommands.RequestAccepted:
-                            // "LastCommand"が"_DATAFOLLOW"の場合は"_REQEST_ACCEPTED"に書き換える
-                            if (LastCommand == SmtpCommands.DataFollow)
+                            // "LastCommand"が".\r\n"(DataEnd)の場合は"_REQEST_ACCEPTED"に書き換える
+                            if (LastCommand == SmtpCommands.DataEnd)
                                 LastCommand = NewCommand;
                             break;
                     }
