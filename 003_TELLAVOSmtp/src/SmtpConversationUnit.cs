@@ -287,8 +287,9 @@ namespace TELLAVO.Smtp
             ///          データ入力中ならば,false</returns>
             private bool IsDataEnd(string messageFromClient)
             {
+                // 前のパケットがCrLfで終わり、"."の行だけが届いた場合も終了とする
                 return (Strings.InStrRev(messageFromClient, SmtpCommands.CrLf + SmtpCommands.DataEnd, -1,
-                    Microsoft.VisualBasic.CompareMethod.Binary) > 0);
+                    Microsoft.VisualBasic.CompareMethod.Binary) > 0) || messageFromClient == SmtpCommands.DataEnd;
             }
 
             /// <summary>
