@@ -35,12 +35,19 @@ namespace TELLAVO.Tests
                     Assert.StartsWith("221", client.Send("MAIL FROM:<a@b.c>\r\n"));
                     Assert.Null(client.ReadLine());
                 }
+                using (var client = new TestClient(server.Port))
+                {
+                    Assert.StartsWith("220", client.ReadLine());
+                    Assert.StartsWith("250", client.Send("HELO me\r\n"));
+                    Assert.StartsWith("221", client.Send("HELP\r\n"));
+                    Assert.Null(client.ReadLine());
+                }
                 Assert.Empty(server.Mails);
             }
         }
 
         [Fact]
-        public void MailsSeparatedByRsetAreReportedEachOnItsOwn()
+        public void MailsSeparatedByRsetOrANewMailAreReportedEachOnItsOwn()
         {
             using (var server = new TestServer())
             using (var client = new TestClient(server.Port))
@@ -56,15 +63,22 @@ namespace TELLAVO.Tests
                 Assert.StartsWith("250", client.Send("RCPT TO:<g@h.i>\r\n"));
                 Assert.StartsWith("354", client.Send("DATA\r\n"));
                 Assert.StartsWith("250", client.Send("sec", "ond\r\n.\r\n"));
+                Assert.StartsWith("250", client.Send("MAIL FROM:<j@k.l>\r\n"));
+                Assert.StartsWith("250", client.Send("RCPT TO:<m@n.o>\r\n"));
+                Assert.StartsWith("354", client.Send("DATA\r\n"));
+                Assert.StartsWith("250", client.Send("third\r\n.\r\n"));
                 Assert.StartsWith("221", client.Send("QUIT\r\n"));
                 Assert.Null(client.ReadLine());
-                Assert.Equal(2, server.Mails.Count);
+                Assert.Equal(3, server.Mails.Count);
                 Assert.Equal("MAIL FROM:<a@b.c>", server.Mails[0].FromAddress);
                 Assert.Equal(new[] { "RCPT TO:<x@y.z>" }, server.Mails[0].ToAddresses);
                 Assert.Equal("first\r\n.\r\n", server.Mails[0].Data);
                 Assert.Equal("MAIL FROM:<d@e.f>", server.Mails[1].FromAddress);
                 Assert.Equal(new[] { "RCPT TO:<g@h.i>" }, server.Mails[1].ToAddresses);
                 Assert.Equal("second\r\n.\r\n", server.Mails[1].Data);
+                Assert.Equal("MAIL FROM:<j@k.l>", server.Mails[2].FromAddress);
+                Assert.Equal(new[] { "RCPT TO:<m@n.o>" }, server.Mails[2].ToAddresses);
+                Assert.Equal("third\r\n.\r\n", server.Mails[2].Data);
             }
         }
 
@@ -117,9 +131,10 @@ namespace TELLAVO.Tests
             {
                 var clients = Enumerable.Range(0, 25).Select(i => new TestClient(server.Port)).ToList();
                 foreach (var client in clients) Assert.StartsWith("220", client.ReadLine());
-                using (new TestClient(server.Port))
+                using (var refused = new TestClient(server.Port))
                 {
-                    Assert.True(SpinWait.SpinUntil(() => server.Has("ConnectionAlreadyUse"), 5000));
+                    Assert.Null(refused.ReadLine());
+                    Assert.True(server.Has("ConnectionAlreadyUse"));
                     Assert.StartsWith("221", clients[0].Send("QUIT\r\n"));
                     Assert.Null(clients[0].ReadLine());
                     Thread.Sleep(500);

@@ -113,6 +113,7 @@ namespace TELLAVO.Base
 						else
 						{
 							OnChangeStateMessage(String.Format(Properties.Resources.ConnectionAlreadyUse, ServerType));
+							serverSokectForClient.Close();
 						}
 					}
 					else Thread.Sleep(100);
@@ -120,10 +121,10 @@ namespace TELLAVO.Base
 			}
 			finally 
 			{
-				// Runs even if Start or AcceptSocket throws, so the port is released.
+				// Runs even if Start or AcceptSocket throws, so the port is released and Abort returns.
 				State.Listener.Stop();
+				_signalToWaitThredEnd.Set();
 			}
-			_signalToWaitThredEnd.Set();
 		}
 
 		/// <summary>
@@ -147,9 +148,15 @@ namespace TELLAVO.Base
 			finally 
 			{
 				// Runs after both normal and failed conversations, so every socket handed to a
-				// worker is closed here.
-				serverSokectForClient.Shutdown(SocketShutdown.Both);
-				serverSokectForClient.Close();
+				// worker is closed here, even when Shutdown fails on a connection the client reset.
+				try
+				{
+					serverSokectForClient.Shutdown(SocketShutdown.Both);
+				}
+				finally
+				{
+					serverSokectForClient.Close();
+				}
 			}
 		}
 

@@ -58,8 +58,10 @@ namespace TELLAVO.Smtp
                 }
 
                 //テンポラリMailMessageを退避して、新規にMessageを作る処理
-                if (smtpCommandData.LastCommand == SmtpCommands.RequestAccepted &&
-                    smtpCommandData.NewCommand == SmtpCommands.Rset)
+                //(受理したメールの後のRSET、またはDATAを受け取り済みのメールの後のMAIL)
+                if ((smtpCommandData.LastCommand == SmtpCommands.RequestAccepted &&
+                    smtpCommandData.NewCommand == SmtpCommands.Rset) ||
+                    (smtpCommandData.NewCommand == SmtpCommands.Mail && tempMailMessage != null && tempMailMessage.Data.Length > 0))
                 {
                     // テンポラリMailMessageのインスタンスをListに追加して、新しいこのクラスを作る
                     if (tempMailMessage != null)

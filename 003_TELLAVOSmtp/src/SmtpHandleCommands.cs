@@ -68,7 +68,8 @@ namespace TELLAVO.Smtp
                 return ((HandleCommandDelegate)CommandTable[command])
                     (clientMessage, serverSocketForClient, mailMessage);
             }
-            return false;
+            // 未対応の命令には221を応答して会話を終了する
+            return CommandQUIT(clientMessage, serverSocketForClient, mailMessage);
         }
 
         private static bool CommandHELLO(string clientMessage, Socket serverSocketForClient,
