@@ -42,8 +42,7 @@ namespace TELLAVO.Smtp
 
         protected override bool IsAcceptClientThreadStart(Socket serverSokectForClient)
         {
-            bool ret = base.IsAcceptClientThreadStart(serverSokectForClient);
-            return ret;
+            return base.IsAcceptClientThreadStart(serverSokectForClient);
         }
 
         protected override ConversationUnitBase CreateConversationUnit()

@@ -25,8 +25,7 @@ namespace TELLAVO.Base.Properties
 			{
 				if (object.ReferenceEquals(resourceMan, null))
 				{
-					var manager = new ResourceManager("TELLAVO.Base.Properties.Resources", typeof(Resources).Assembly);
-					resourceMan = manager;
+					resourceMan = new ResourceManager("TELLAVO.Base.Properties.Resources", typeof(Resources).Assembly);
 				}
 				return resourceMan;
 			}

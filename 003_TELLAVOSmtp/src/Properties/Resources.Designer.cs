@@ -26,8 +26,7 @@ namespace TELLAVO.Smtp.Properties
             {
                 if (object.ReferenceEquals(resourceMan, null))
                 {
-                    var manager = new ResourceManager("TELLAVO.Smtp.Properties.Resources", typeof(Resources).Assembly);
-                    resourceMan = manager;
+                    resourceMan = new ResourceManager("TELLAVO.Smtp.Properties.Resources", typeof(Resources).Assembly);
                 }
                 return resourceMan;
             }
