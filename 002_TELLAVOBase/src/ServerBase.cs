@@ -133,12 +133,12 @@ namespace TELLAVO.Base
 		/// <param name="serverSokectForClient"></param>
 		private void ClientThread(Socket serverSokectForClient)
 		{
-			ConversationUnitBase conversationClass = this.CreateConversationUnit();
-			conversationClass.SetSocket(serverSokectForClient);
+			ConversationUnitBase conversationUnit = this.CreateConversationUnit();
+			conversationUnit.SetSocket(serverSokectForClient);
 			OnChangeStateMessage(String.Format(Properties.Resources.ClientConnectionFrom, ServerType, serverSokectForClient.RemoteEndPoint));
 			try
 			{
-				conversationClass.Converse();
+				conversationUnit.Converse();
 				OnChangeStateMessage(String.Format(Properties.Resources.ExitedClientConnection, ServerType, serverSokectForClient.RemoteEndPoint));
 			}
 			catch (Exception ex)

@@ -47,12 +47,12 @@ namespace TELLAVO.Smtp
 
         protected override ConversationUnitBase CreateConversationUnit()
         {
-            var obj = new SmtpConversationUnit();
+            var conversationUnit = new SmtpConversationUnit();
             if (receiveCompleted != null)
             {
-                obj.ReceiveCompleted += receiveCompleted;
+                conversationUnit.ReceiveCompleted += receiveCompleted;
             }
-            return obj;
+            return conversationUnit;
         }
 
         /// <summary>
